@@ -73,12 +73,12 @@ namespace BelsaLix.FreedomHaven
 		}
 		private void GetLegalDocument(string sectionTagSnippet, string sourceFilePrefix, string documentLabel, StringBuilder htmlStringBuilder, out string directoryInfo)
 		{
-			string sourceFilepath = Request.PhysicalApplicationPath + "\\Jordan\\FreedomHaven\\" + sourceFilePrefix + "-{0}.txt";
+			string sourceFilepath = Path.Combine(Request.PhysicalApplicationPath, "Jordan", "FreedomHaven", sourceFilePrefix + "-{0}.txt");
 			StringBuilder versionListHtmlStringBuilder = new StringBuilder();
 			string fileDirectory = Path.GetDirectoryName(sourceFilepath);
 
-			string version = GetFileVersionInfo(fileDirectory, sourceFilePrefix, versionListHtmlStringBuilder);
 			directoryInfo = GetPlainTextHtml(GetDirectoryStructureSummary(Path.GetDirectoryName(sourceFilepath)));
+			string version = GetFileVersionInfo(fileDirectory, sourceFilePrefix, versionListHtmlStringBuilder);
 
 			string tableOfContentsHtml;
 			string textOnlyHtml;
