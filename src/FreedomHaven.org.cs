@@ -401,7 +401,7 @@ namespace BelsaLix.FreedomHaven
 				case ']':
 					throw ThrowNewException("Closing bracket ] found (at index " + index + ") without a corresponding opening bracket [!");
 				case '#':
-					int closestEndingMarkerIndex = textFile.Length - 1;
+					int closestEndingMarkerIndex = textFile.Length;
 					FindClosestMarkerIndex(ref textFile, ',', index, ref closestEndingMarkerIndex);
 					FindClosestMarkerIndex(ref textFile, ' ', index, ref closestEndingMarkerIndex);
 					FindClosestMarkerIndex(ref textFile, '\r', index, ref closestEndingMarkerIndex);

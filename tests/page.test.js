@@ -69,6 +69,14 @@ test('job 4: the versions are listed newest first, and each downloads its file',
 	assert.strictEqual(await download.text(), 'Old Constitution\r\n');
 });
 
+test('a #Word that ends a definition links its whole term', async (t) =>
+{
+	writeDocument(t, 'NewLiberty-9.txt', ['New Liberty Law', 'Trade', '----', 'A [Free Trader;trader;seller in #Freedom_Haven] may trade.']);
+	const html = await getPageHtml();
+	assert.doesNotMatch(html, /ERROR/);
+	assert.match(getSectionHtml(html, 'HtmlNL'), /<span id="DEF_FREETRADER" [^>]*>seller in <a href="#DEF_FREEDOMHAVEN" [^>]*>Freedom Haven<\/a><\/span>/);
+});
+
 test('job 8: a mistake in a document, or no document, shows the ERROR block', async (t) =>
 {
 	const mistakes = [
