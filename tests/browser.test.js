@@ -42,6 +42,18 @@ async function getVisibleSections(page)
 	return visibleSections;
 }
 
+// Answers yes to each confirm or prompt, and keeps its type and its text (for a prompt, its offered value).
+function recordDialogs(page)
+{
+	const dialogs = [];
+	page.on('dialog', (dialog) =>
+	{
+		dialogs.push(dialog.type() + ': ' + (dialog.defaultValue() || dialog.message()));
+		dialog.accept();
+	});
+	return dialogs;
+}
+
 function getBackgroundColor(page, selector)
 {
 	return page.$eval(selector, (element) => getComputedStyle(element).backgroundColor);
@@ -61,12 +73,7 @@ test('job 2: the menu shows one section and hides the others', async (t) =>
 test('job 5: a #Word goes to its definition, asking first when it is in the other document', async (t) =>
 {
 	const page = await openPage(t, site.pageUrl);
-	const dialogs = [];
-	page.on('dialog', (dialog) =>
-	{
-		dialogs.push(dialog.type() + ': ' + dialog.message());
-		dialog.accept();
-	});
+	const dialogs = recordDialogs(page);
 	await page.click('#HtmlFHDiv li a[href="#DEF_FREEDOMHAVEN"]');
 	assert.deepStrictEqual(dialogs, []);
 	assert.strictEqual(await getBackgroundColor(page, '#DEF_FREEDOMHAVEN'), highlightColor);
@@ -82,12 +89,7 @@ test('job 5: a #Word goes to its definition, asking first when it is in the othe
 test('job 6: double-clicking an element offers its link', async (t) =>
 {
 	const page = await openPage(t, site.pageUrl);
-	const offeredLinks = [];
-	page.on('dialog', (dialog) =>
-	{
-		offeredLinks.push(dialog.type() + ': ' + dialog.defaultValue());
-		dialog.dismiss();
-	});
+	const offeredLinks = recordDialogs(page);
 	await page.dblclick('#DEF_CITIZEN');
 	await page.dblclick('#H2_GOV');
 	assert.deepStrictEqual(offeredLinks, ['prompt: ' + site.pageUrl + '?P=HtmlFH&H=DEF_CITIZEN', 'prompt: ' + site.pageUrl + '?P=HtmlFH&H=H2_GOV']);
