@@ -35,14 +35,18 @@ async function startSite(applicationRoot = repositoryRoot)
 	const pageUrl = 'http://127.0.0.1:' + port + '/Jordan/FreedomHaven/Constitution.aspx';
 	for (let tries = 0; ; tries++)
 	{
+		let lastAnswer;
 		try
 		{
-			if ((await fetch(pageUrl)).ok) break;
+			const response = await fetch(pageUrl);
+			if (response.ok) break;
+			lastAnswer = 'HTTP ' + response.status;
 		}
 		catch (error)
 		{
-			if (tries > 120) throw new Error('The page did not start: ' + error.message);
+			lastAnswer = error.message;
 		}
+		if (tries > 120) throw new Error('The page did not start: ' + lastAnswer);
 		await new Promise((resolve) => setTimeout(resolve, 500));
 	}
 	return {
