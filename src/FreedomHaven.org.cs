@@ -611,8 +611,8 @@ namespace BelsaLix.FreedomHaven
 
 			try
 			{
-				FindClosestMarkerIndex(ref textFile, '\r', currentIndex, ref closestIndex);
-				FindClosestMarkerIndex(ref textFile, '\n', currentIndex, ref closestIndex);
+				FindClosestMarkerIndex(ref textFile, '\r', currentIndex - 1, ref closestIndex);
+				FindClosestMarkerIndex(ref textFile, '\n', currentIndex - 1, ref closestIndex);
 
 				while ((textFile[closestIndex] == '\r' || textFile[closestIndex] == '\n') && closestIndex < textFile.Length - 1) closestIndex++;
 				return closestIndex;

@@ -14,11 +14,11 @@ after(async () =>
 	fs.rmSync(applicationRoot, { recursive: true });
 });
 
-// Writes a document for one test, as the page's author does (UTF-8, CRLF), and removes it after that test.
-function writeDocument(testContext, filename, lines)
+// Writes a document for one test, as the page's author does (UTF-8, CRLF unless told), and removes it after that test.
+function writeDocument(testContext, filename, lines, lineEnd = '\r\n')
 {
 	const filePath = path.join(site.documentsFolder, filename);
-	fs.writeFileSync(filePath, lines.join('\r\n') + '\r\n');
+	fs.writeFileSync(filePath, lines.join(lineEnd) + lineEnd);
 	testContext.after(() => fs.rmSync(filePath));
 }
 
@@ -48,6 +48,13 @@ test('job 1: the newest Constitution is shown as HTML', async (t) =>
 	assert.match(html, /color:#007F00;font-style:italic;"> Voting/);
 	assert.match(html, /<span style="color:red">Open question/);
 	assert.match(html, /href="https:\/\/example.org\/liberty">/);
+	await t.test('bare LF line ends: a heading after a blank line is shown once', async (subtest) =>
+	{
+		writeDocument(subtest, 'Constitution-9.txt', ['Title', 'Intro.', '', 'Heading', '----', 'Text.'], '\n');
+		const lfHtml = getSectionHtml(await getPageHtml(), 'HtmlFH');
+		assert.strictEqual(lfHtml.match(/<h2 id=/g).length, 1);
+		assert.strictEqual(lfHtml.match(/class="toc"/g).length, 1);
+	});
 });
 
 test('job 3: the plain text sections hold the text without its markup', async () =>
