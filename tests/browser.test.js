@@ -1,4 +1,4 @@
-// Jobs 2, 5, 6 and 7 in chromium, through the page as the start script serves it.
+// The page in chromium, as the start script serves it.
 const { test, before, after } = require('node:test');
 const assert = require('node:assert');
 const { chromium } = require('playwright-core');
@@ -59,7 +59,7 @@ function getBackgroundColor(page, selector)
 	return page.$eval(selector, (element) => getComputedStyle(element).backgroundColor);
 }
 
-test('job 2: the menu shows one section and hides the others', async (t) =>
+test('the menu shows one section and hides the others', async (t) =>
 {
 	const page = await openPage(t, site.pageUrl);
 	assert.deepStrictEqual(await getVisibleSections(page), ['HtmlFH']);
@@ -70,7 +70,7 @@ test('job 2: the menu shows one section and hides the others', async (t) =>
 	}
 });
 
-test('job 5: a #Word goes to its definition, asking first when it is in the other document', async (t) =>
+test('a #Word goes to its definition, asking first when it is in the other document', async (t) =>
 {
 	const page = await openPage(t, site.pageUrl);
 	const dialogs = recordDialogs(page);
@@ -86,7 +86,7 @@ test('job 5: a #Word goes to its definition, asking first when it is in the othe
 	assert.ok(page.url().endsWith('#DEF_CITIZEN'));
 });
 
-test('job 6: double-clicking an element offers its link', async (t) =>
+test('double-clicking an element offers its link', async (t) =>
 {
 	const page = await openPage(t, site.pageUrl);
 	const offeredLinks = recordDialogs(page);
@@ -95,7 +95,7 @@ test('job 6: double-clicking an element offers its link', async (t) =>
 	assert.deepStrictEqual(offeredLinks, ['prompt: ' + site.pageUrl + '?P=HtmlFH&H=DEF_CITIZEN', 'prompt: ' + site.pageUrl + '?P=HtmlFH&H=H2_GOV']);
 });
 
-test('job 7: a shared link opens its section and highlights its element', async (t) =>
+test('a shared link opens its section and highlights its element', async (t) =>
 {
 	const page = await openPage(t, site.pageUrl + '?P=HtmlNL&H=LI_BOO_ARE_SPE');
 	assert.deepStrictEqual(await getVisibleSections(page), ['HtmlNL']);

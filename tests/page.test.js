@@ -1,4 +1,4 @@
-// Jobs 1, 3, 4 and 8 over HTTP, on a temporary copy of the application root.
+// The page over HTTP, on a temporary copy of the application root.
 const { test, before, after } = require('node:test');
 const assert = require('node:assert');
 const fs = require('node:fs');
@@ -34,7 +34,7 @@ function getSectionHtml(html, sectionTag)
 	return html.split("<div id='" + sectionTag + "Div'")[1].split('</div>')[0];
 }
 
-test('job 1: the newest Constitution is shown as HTML', async (t) =>
+test('the newest Constitution is shown as HTML', async (t) =>
 {
 	writeDocument(t, 'Constitution-0.5.txt', ['Old Constitution', 'Gone', '----', 'An older text.']);
 	const html = getSectionHtml(await getPageHtml(), 'HtmlFH');
@@ -57,7 +57,7 @@ test('job 1: the newest Constitution is shown as HTML', async (t) =>
 	});
 });
 
-test('job 3: the plain text sections hold the text without its markup', async () =>
+test('the plain text sections hold the text without its markup', async () =>
 {
 	const html = await getPageHtml();
 	const constitutionText = getSectionHtml(html, 'TextFH');
@@ -67,7 +67,7 @@ test('job 3: the plain text sections hold the text without its markup', async ()
 	assert.match(getSectionHtml(html, 'TextNL'), /A Citizen who sells goods without a licence may trade anywhere\./);
 });
 
-test('job 4: the versions are listed newest first, and each downloads its file', async (t) =>
+test('the versions are listed newest first, and each downloads its file', async (t) =>
 {
 	writeDocument(t, 'Constitution-0.5.txt', ['Old Constitution']);
 	const links = [...getSectionHtml(await getPageHtml(), 'VersionFH').matchAll(/<li><a href="([^"]+)"/g)].map((match) => match[1]);
@@ -84,7 +84,7 @@ test('a #Word that ends a definition links its whole term', async (t) =>
 	assert.match(getSectionHtml(html, 'HtmlNL'), /<span id="DEF_FREETRADER" [^>]*>seller in <a href="#DEF_FREEDOMHAVEN" [^>]*>Freedom Haven<\/a><\/span>/);
 });
 
-test('job 8: a mistake in a document, or no document, shows the ERROR block', async (t) =>
+test('a mistake in a document, or no document, shows the ERROR block', async (t) =>
 {
 	const mistakes = [
 		[['Broken', 'It names #Nobody here.'], 'No definition for [nobody] found!'],
