@@ -81,7 +81,7 @@ namespace BelsaLix.FreedomHaven
 			string version = GetFileVersionInfo(fileDirectory, sourceFilePrefix, versionListHtmlStringBuilder);
 
 			string tableOfContentsHtml;
-			string textOnlyHtml;
+			string textOnly_DoNotCare;
 
 			string completeSectionTag = "Html" + sectionTagSnippet;
 			string display = string.Empty;
@@ -92,11 +92,11 @@ namespace BelsaLix.FreedomHaven
 			string textFile = GetTextFile(String.Format(sourceFilepath, version));
 
 			int lastBulletIndentLevel_DoNotCare = 0;
-			GetFormattedHtml(textFile, true, false, completeSectionTag, ref lastBulletIndentLevel_DoNotCare, out textOnlyHtml, out tableOfContentsHtml);
+			GetFormattedHtml(textFile, true, false, completeSectionTag, ref lastBulletIndentLevel_DoNotCare, out textOnly_DoNotCare, out tableOfContentsHtml);
 
 			lastBulletIndentLevel_DoNotCare = 0;
-			string decoratedPlainTextOutput, allTextDoNotCare;
-			htmlStringBuilder.Append(AddBullets(GetFormattedHtml(textFile, tableOfContentsHtml, false, true, completeSectionTag, ref lastBulletIndentLevel_DoNotCare, out decoratedPlainTextOutput, out allTextDoNotCare), completeSectionTag));
+			string decoratedPlainTextOutput, tableOfContentsHtml_DoNotCare;
+			htmlStringBuilder.Append(AddBullets(GetFormattedHtml(textFile, tableOfContentsHtml, false, true, completeSectionTag, ref lastBulletIndentLevel_DoNotCare, out decoratedPlainTextOutput, out tableOfContentsHtml_DoNotCare), completeSectionTag));
 			htmlStringBuilder.AppendLine("</ul>");
 
 			htmlStringBuilder.AppendLine("<br><hr>");
@@ -190,8 +190,8 @@ namespace BelsaLix.FreedomHaven
 		private string GetFormattedHtml(string textFile, string currentPrefixTag)
 		{
 			int lastBulletIndentLevel_DoNotCare = 0;
-			string plainText_DoNotNeed, decoratedPlainTextOutput_DoNotCare;
-			return GetFormattedHtml(textFile, false, false, currentPrefixTag, ref lastBulletIndentLevel_DoNotCare, out plainText_DoNotNeed, out decoratedPlainTextOutput_DoNotCare);
+			string textOnly_DoNotCare, tableOfContentsHtml_DoNotCare;
+			return GetFormattedHtml(textFile, false, false, currentPrefixTag, ref lastBulletIndentLevel_DoNotCare, out textOnly_DoNotCare, out tableOfContentsHtml_DoNotCare);
 		}
 
 		private string GetFlagIcon(int height)
@@ -330,7 +330,7 @@ namespace BelsaLix.FreedomHaven
 			string extraSpace = string.Empty;
 			string textOnly = string.Empty;
 			bool shouldntAddToPlainText = false;
-			int tempIndex;
+			int endingBracketIndex;
 			switch (currentCharacter)
 			{
 				case '\n':
@@ -394,9 +394,9 @@ namespace BelsaLix.FreedomHaven
 					}
 					break;
 				case '[':
-					string definitionCode = ProcessDefinitionCode(ref textFile, ref index, out tempIndex);
+					string definitionCode = ProcessDefinitionCode(ref textFile, ref index, out endingBracketIndex);
 					outputString = AddNewDefinition(definitionCode, shouldOnlyGetDefinitions, definitionListHtmlStringBuilder, currentPrefixTag, ref lastBulletIndentLevel, out textOnly);
-					index = tempIndex + 1;
+					index = endingBracketIndex + 1;
 					break;
 				case ']':
 					throw ThrowNewException("Closing bracket ] found (at index " + index + ") without a corresponding opening bracket [!");
@@ -488,9 +488,9 @@ namespace BelsaLix.FreedomHaven
 								if (_spanLeftOpen) throw LogException(new DataException("Previous span detected unclosed"));
 
 								string newLineTextOnly;
-								int lastBulletIndentLevel_ThisValueIsntImportHere = 0;
-								string decoratedPlainTextOutput_DoNotCare;
-								GetFormattedHtml(newLine, false, true, currentPrefixTag, ref lastBulletIndentLevel_ThisValueIsntImportHere, out newLineTextOnly, out decoratedPlainTextOutput_DoNotCare);
+								int lastBulletIndentLevel_DoNotCare = 0;
+								string tableOfContentsHtml_DoNotCare;
+								GetFormattedHtml(newLine, false, true, currentPrefixTag, ref lastBulletIndentLevel_DoNotCare, out newLineTextOnly, out tableOfContentsHtml_DoNotCare);
 								string id = GetIdFromText("S", newLineTextOnly);
 								if (id != "S")
 								{
