@@ -77,7 +77,7 @@ namespace BelsaLix.FreedomHaven
 			StringBuilder versionListHtmlStringBuilder = new StringBuilder();
 			string fileDirectory = Path.GetDirectoryName(sourceFilepath);
 
-			directoryInfo = GetPlainTextHtml(GetDirectoryStructureSummary(Path.GetDirectoryName(sourceFilepath)));
+			directoryInfo = GetPlainTextHtml(GetDirectoryStructureSummary(fileDirectory));
 			string version = GetFileVersionInfo(fileDirectory, sourceFilePrefix, versionListHtmlStringBuilder);
 
 			string tableOfContentsHtml;
@@ -582,7 +582,7 @@ namespace BelsaLix.FreedomHaven
 
 		private string SafeGetSubstring(string text, int startingIndex, int length)
 		{
-			if ((startingIndex) + length >= text.Length)
+			if (startingIndex + length >= text.Length)
 			{
 				return text.Substring(startingIndex);
 			}
@@ -631,7 +631,7 @@ namespace BelsaLix.FreedomHaven
 			{
 				if (startingIndex + 1 >= textFile.Length) return;
 
-				tempEndingMarkerIndex = textFile.IndexOf(markerToLookFor, (startingIndex + 1));
+				tempEndingMarkerIndex = textFile.IndexOf(markerToLookFor, startingIndex + 1);
 				if ((tempEndingMarkerIndex != -1) && (tempEndingMarkerIndex < closestEndingMarkerIndex)) closestEndingMarkerIndex = tempEndingMarkerIndex;
 			}
 			catch (Exception ex)
@@ -690,10 +690,8 @@ namespace BelsaLix.FreedomHaven
 							newDef = FindDefinition(currentText);
 							if (newDef == null) throw ThrowNewException(currentText + " was already previously definied, but we can't find an existing Definition for it!  Perhaps the word appears twice in the same definition?");
 
-							{
-								textOnlyString = newDef.textOnlyDefinition;
-								return newDef.htmlDefinition;
-							}
+							textOnlyString = newDef.textOnlyDefinition;
+							return newDef.htmlDefinition;
 						}
 						_lowercaseMasterListOfDefinedWords.Add(currentText);
 					}
@@ -870,9 +868,7 @@ namespace BelsaLix.FreedomHaven
 		/// </summary>
 		public string GetFormVariable(string formVariableName)
 		{
-			string formValue = string.Empty;
-
-			formValue = Request.Form[formVariableName];
+			string formValue = Request.Form[formVariableName];
 			if (string.IsNullOrEmpty(formValue))
 			{
 				formValue = Request.QueryString[formVariableName];
